@@ -1,0 +1,13 @@
+using HarmonyLib;
+using ZalraRia.Timber.Runtime;
+
+namespace Timber.Camera {
+	[HarmonyPatch(typeof(Player), "Update")]
+	public static class CameraPlayerUpdatePatch {
+		[HarmonyPostfix]
+		public static void Postfix(Player __instance) {
+			// Runs for every Player instance, only after the plugin is ready and UI is allowed.
+			if (ZalraRia.Timber.Runtime.Plugin.Ready && ZalraRia.Timber.Runtime.Plugin.AllowsUi) CameraToggle.Tick(__instance);
+		}
+	}
+}
