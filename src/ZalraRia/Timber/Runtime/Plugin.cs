@@ -117,7 +117,7 @@ namespace ZalraRia.Timber.Runtime
                     {
                         "selective support-wear kernel + adopted OpenKeep camera core",
                         $"support cheat: {CyribexAuthority.Decide(Guid, ConfigScope.Cheat).Reason}",
-                        $"camera core: {global::Timber.Camera.CameraModule.Allowed}",
+                        $"camera core: {(global::Timber.Camera.CameraModule.Allowed)}",
                         $"Free Build: {FreeBuild}; Build Everywhere: {BuildEverywhere}; reference import registered",
                         $"UI allowed: {AllowsUi}",
                         PlayerLocks?.Describe() ?? "Local locks unavailable",
@@ -144,7 +144,7 @@ namespace ZalraRia.Timber.Runtime
             // The catch above may have run Shutdown, which clears Ready.
             if (!Ready) return;
             // A missing binding report only warns. It never shuts the plugin down.
-            try { foreach (var line in BindingReport.Lines()) log?.Warning(line); }
+            try { foreach (var line in BindingReport.Lines(true)) log?.Warning(line); }
             catch (Exception e) { log?.Warning("Binding report unavailable: " + e.GetType().Name); }
         }
 

@@ -190,7 +190,7 @@ namespace ZalraRia.Timber.Runtime
                 if (Plugin.PlayerLocks?.IsLocked(entry) == true) throw new InvalidOperationException("Server-locked Local setting cannot be imported: " + value.TargetId);
                 // A target is accepted only when it belongs to Timber's product id, its decision
                 // allows the edit, and the edit needs no server amendment.
-                if (!CyribexConfig.TryGetMetadata(entry, ref metadata) || metadata.ProductId != "com.cyribex.timber" || !metadata.Decision.Allowed || metadata.Decision.RequiresServerAmendment)
+                if (!CyribexConfig.TryGetMetadata(entry, out metadata) || metadata.ProductId != "com.cyribex.timber" || !metadata.Decision.Allowed || metadata.Decision.RequiresServerAmendment)
                     throw new InvalidOperationException("Apply on the authority machine while this target is editable: " + value.TargetId);
             }
         }

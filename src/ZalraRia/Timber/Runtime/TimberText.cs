@@ -7,6 +7,7 @@ using BepInEx.Logging;
 
 namespace ZalraRia.Timber.Runtime {
   public static class TimberText {
+    public const string OffNoServer = "off_no_server";
     private static CyribexTranslations catalog;
     public static void Initialize(BepInPlugin metadata, ManualLogSource log) {
       var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
