@@ -99,10 +99,8 @@ namespace Timber.Tests
             game.Entry<bool>("Cheats", "Free Build").Value = true;
             game.StartWorld(false);
             Assert.False(TimberPlugin.FreeBuild);
-            UnityEngine.Object.Destroy(ZNet.instance.gameObject);
             game.JoinServer(TimberPlugin.Version, ("Cheats.Free Build", "false"));
             Assert.False(TimberPlugin.FreeBuild);
-            UnityEngine.Object.Destroy(ZNet.instance.gameObject);
             game.JoinServer(TimberPlugin.Version, ("Cheats.Free Build", "true"));
             Assert.True(TimberPlugin.FreeBuild);
         }

@@ -32,6 +32,7 @@ namespace Timber.Tests
             using var game = new TestGame(true, typeof(OtherPlugin), typeof(ThirdPlugin));
             const string clash = "Ctrl+B is bound by: Timber / Build Camera.Toggle; Other / Keys.Open";
             Assert.Contains(game.Log, l => l.EndsWith(clash));
+            Assert.DoesNotContain(game.Log, l => l.Contains("Tip:"));
             var report = game.Type("timber bindings");
             Assert.Contains("Timber / Build Camera.Toggle = Ctrl+B", report);
             Assert.Contains(clash, report);

@@ -23,7 +23,6 @@ namespace Timber.Tests
             Assert.False(TimberPlugin.PlayerLocks.IsLocked(pad));
             string carrier = game.Entry<string>("Server", "Locked Player Values").Value;
 
-            UnityEngine.Object.Destroy(ZNet.instance.gameObject);
             pad.Value = "Mine";
             game.JoinServer(TimberPlugin.Version, ("Server.Locked Player Settings", list), ("Server.Locked Player Values", carrier));
             Assert.True(TimberPlugin.PlayerLocks.IsLocked(pad));

@@ -48,16 +48,13 @@ namespace Timber.Tests
             game.StartWorld(false);
             game.Frame(5);
             Assert.DoesNotContain(off, game.Messages);
-            UnityEngine.Object.Destroy(ZNet.instance.gameObject);
             game.JoinServer(null);
             game.Frame(5);
             Assert.Single(game.Messages, off);
             Assert.Contains(game.Log, l => l.EndsWith(off));
-            UnityEngine.Object.Destroy(ZNet.instance.gameObject);
             game.JoinServer("0.3.0");
             game.Frame(5);
             Assert.Equal(2, game.Messages.Count(m => m == off));
-            UnityEngine.Object.Destroy(ZNet.instance.gameObject);
             game.JoinServer("0.2.9");
             game.Frame(5);
             Assert.Equal(2, game.Messages.Count(m => m == off));

@@ -58,6 +58,7 @@ namespace Timber.Tests
         /// <summary>A client session whose server runs Timber at that version (null: not at all) with those values.</summary>
         public void JoinServer(string timberVersion, params (string Id, string Value)[] values)
         {
+            if (ZNet.instance != null) UnityEngine.Object.Destroy(ZNet.instance.gameObject);
             StartWorld(false);
             var plugins = new Dictionary<string, Version>();
             if (timberVersion != null) plugins[TimberPlugin.Guid] = Version.Parse(timberVersion);
