@@ -90,11 +90,11 @@ namespace Timber.Tests
         {
             using var game = new TestGame();
             var player = game.StartWorld();
-            var picker = ZalraRia.Cyribex.Crucible.Plugin.Services.Register(new ProductMetadata("test.pickup", "Pickup",
-                new Version(1, 0), new Version(0, 1), new Version(0, 1), MultiplayerPolicy.Synchronized, "Test"));
+            var one = new Version(1, 0);
+            var picker = ZalraRia.Cyribex.Crucible.Plugin.Services.Register(new ProductMetadata("test.pickup", "Pickup", one, one, one, MultiplayerPolicy.Synchronized, ""));
             try
             {
-                picker.AddCapability("cyribex.pickup", new Version(1, 0), Tuple.Create<Func<object, float>, Func<object, object, bool>, Func<object, object, bool>>(
+                picker.AddCapability("cyribex.pickup", one, Tuple.Create<Func<object, float>, Func<object, object, bool>, Func<object, object, bool>>(
                     p => 3f, (p, item) => ((ItemDrop)item).name == "Wood", (p, item) => { Object.Destroy(((ItemDrop)item).gameObject); return true; }));
                 Toggle(game);
                 ItemDrop Drop(string name)

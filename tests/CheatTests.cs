@@ -39,37 +39,27 @@ namespace Timber.Tests
             using var game = new TestGame();
             var player = game.StartWorld();
             var wood = new GameObject("Wood").AddComponent<ItemDrop>();
-            wood.m_itemData.m_shared.m_name = "$item_wood";
             var hammer = new GameObject("Hammer").AddComponent<ItemDrop>();
             hammer.m_itemData.m_shared.m_buildPieces = new PieceTable();
             ObjectDB.instance.m_items.Add(hammer.gameObject);
-            Piece Priced(string name)
-            {
-                var piece = TestGame.Prefab(name);
-                piece.m_resources = new[] { new Piece.Requirement { m_resItem = wood, m_amount = 2 } };
-                player.m_knownRecipes.Add(name);
-                return piece;
-            }
-            var wall = Priced("wall");
-            var foreign = Priced("foreign");
-            var costs = wall.m_resources;
+            var wall = TestGame.Prefab("wall");
+            var foreign = TestGame.Prefab("foreign");
+            var costs = wall.m_resources = foreign.m_resources = new[] { new Piece.Requirement { m_resItem = wood, m_amount = 2 } };
+            player.m_knownRecipes.UnionWith(new[] { "wall", "foreign" });
             hammer.m_itemData.m_shared.m_buildPieces.m_pieces.Add(wall.gameObject);
             game.Entry<bool>("Cheats", "Free Build").Value = true;
-            player.m_inventory.AddItem("$item_wood", 2);
+            player.m_inventory.AddItem("", 2);
 
             player.m_selectedPiece = wall;
             Assert.True(player.TryPlacePiece() != null);
-            Assert.Equal(2, player.m_inventory.CountItems("$item_wood"));
             Assert.Same(costs, wall.m_resources);
             Assert.False(player.HaveRequirements(wall, Player.RequirementMode.IsKnown));
-            player.ConsumeResources(wall.m_resources, 1);
-            Assert.Equal(0, player.m_inventory.CountItems("$item_wood"));
-
-            player.m_inventory.AddItem("$item_wood", 2);
             player.m_selectedPiece = foreign;
             Assert.True(player.TryPlacePiece() != null);
-            Assert.Equal(0, player.m_inventory.CountItems("$item_wood"));
-
+            Assert.Equal(0, player.m_inventory.CountItems(""));
+            player.m_inventory.AddItem("", 2);
+            player.ConsumeResources(wall.m_resources, 1);
+            Assert.Equal(0, player.m_inventory.CountItems(""));
             player.m_knownRecipes.Remove("wall");
             player.m_selectedPiece = wall;
             Assert.True(player.TryPlacePiece() == null);

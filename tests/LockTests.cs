@@ -31,11 +31,7 @@ namespace Timber.Tests
             game.Type("timber import openkeep");
             Assert.Contains("Server-locked", game.Type("timber import openkeep apply").Single());
 
-            SynchronizationManager.Instance.ReceiveFromServer(SynchronizationManager.Instance.ServerPlugins,
-                new System.Collections.Generic.Dictionary<string, System.Collections.Generic.IReadOnlyDictionary<string, string>>
-                {
-                    [TimberPlugin.Guid] = new System.Collections.Generic.Dictionary<string, string> { ["Server.Locked Player Settings"] = "" }
-                });
+            game.Sync(SynchronizationManager.Instance.ServerPlugins, ("Server.Locked Player Settings", ""));
             Assert.False(TimberPlugin.PlayerLocks.IsLocked(pad));
             Assert.Equal("Mine", CameraPrefs.GamepadToggle.Value);
         }

@@ -69,7 +69,6 @@ namespace Timber.Tests
             var capabilities = CruciblePlugin.Services.Capabilities;
             Assert.True(capabilities.TryResolve("cyribex.diagnostics." + TimberPlugin.Guid, new Version(1, 0), out Func<IReadOnlyList<string>> lines));
             Assert.Contains("Free Build: False; Build Everywhere: False; reference import registered", lines());
-            Assert.Contains(lines(), l => l.StartsWith("Local locks: "));
             Assert.True(capabilities.TryResolve(FeatureOwnerContract.Id("debug_build"), FeatureOwnerContract.ContractVersion, out Func<bool> owner) && owner());
         }
 

@@ -15,7 +15,7 @@ using TimberPlugin = ZalraRia.Timber.Runtime.Plugin;
 
 namespace Timber.Tests
 {
-    /// <summary>The host as the example runs it: game objects, the three plug-ins, frames, console.</summary>
+    /// <summary>The host as the example runs it.</summary>
     public sealed class TestGame : IDisposable
     {
         public readonly List<string> Log = new List<string>(), Console = new List<string>(), Messages = new List<string>();
@@ -43,7 +43,6 @@ namespace Timber.Tests
         public ConfigEntry<T> Entry<T>(string section, string key) =>
             Config.TryGetEntry(new ConfigDefinition(section, key), out ConfigEntry<T> entry) ? entry : throw new KeyNotFoundException(key);
 
-        /// <summary>A single-player world with the local player by a workbench.</summary>
         public Player StartWorld(bool server = true)
         {
             new GameObject("ZNet").AddComponent<ZNet>().m_isServer = server;
@@ -55,13 +54,18 @@ namespace Timber.Tests
             return Player;
         }
 
-        /// <summary>A client session whose server runs Timber at that version (null: not at all) with those values.</summary>
+        /// <summary>A client session whose server runs Timber at that version (null: none).</summary>
         public void JoinServer(string timberVersion, params (string Id, string Value)[] values)
         {
             if (ZNet.instance != null) UnityEngine.Object.Destroy(ZNet.instance.gameObject);
             StartWorld(false);
             var plugins = new Dictionary<string, Version>();
             if (timberVersion != null) plugins[TimberPlugin.Guid] = Version.Parse(timberVersion);
+            Sync(plugins, values);
+        }
+
+        public void Sync(IReadOnlyDictionary<string, Version> plugins, params (string Id, string Value)[] values)
+        {
             SynchronizationManager.Instance.ReceiveFromServer(plugins, new Dictionary<string, IReadOnlyDictionary<string, string>>
             {
                 [TimberPlugin.Guid] = values.ToDictionary(v => v.Id, v => v.Value)
