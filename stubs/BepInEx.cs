@@ -31,9 +31,7 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        public BepInDependency(string guid, string minimumVersion) { DependencyGUID = guid; MinimumVersion = System.Version.Parse(minimumVersion); }
-        public string DependencyGUID { get; }
-        public System.Version MinimumVersion { get; }
+        public BepInDependency(string guid, string minimumVersion) { }
     }
 
     public class PluginInfo
@@ -81,9 +79,9 @@ namespace BepInEx.Logging
     {
         /// <summary>Every line any source logs, for the host to show.</summary>
         public static event Action<string> Written;
-        public ManualLogSource(string sourceName) => SourceName = sourceName;
-        public string SourceName { get; }
-        void Log(string level, object data) => Written?.Invoke($"[{level,-7}:{SourceName,10}] {data}");
+        readonly string sourceName;
+        public ManualLogSource(string sourceName) => this.sourceName = sourceName;
+        void Log(string level, object data) => Written?.Invoke($"[{level,-7}:{sourceName,10}] {data}");
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
@@ -122,12 +120,10 @@ namespace BepInEx.Configuration
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public AcceptableValueRange(T minValue, T maxValue) { MinValue = minValue; MaxValue = maxValue; }
-        public T MinValue { get; }
-        public T MaxValue { get; }
-        public override bool IsValid(object value) => value is T v && v.CompareTo(MinValue) >= 0 && v.CompareTo(MaxValue) <= 0;
-        public override object Clamp(object value) =>
-            value is T v ? v.CompareTo(MinValue) < 0 ? MinValue : v.CompareTo(MaxValue) > 0 ? MaxValue : v : value;
+        readonly T min, max;
+        public AcceptableValueRange(T minValue, T maxValue) { min = minValue; max = maxValue; }
+        public override bool IsValid(object value) => value is T v && v.CompareTo(min) >= 0 && v.CompareTo(max) <= 0;
+        public override object Clamp(object value) => value is T v ? v.CompareTo(min) < 0 ? min : v.CompareTo(max) > 0 ? max : v : value;
     }
 
     public sealed class SettingChangedEventArgs : EventArgs

@@ -280,9 +280,8 @@ namespace ZalraRia.Cyribex.Crucible
     public sealed class CyribexLog
     {
         readonly ManualLogSource source;
-        readonly string name;
-        CyribexLog(ManualLogSource source, string name) { this.source = source; this.name = name; }
-        public static CyribexLog For(ManualLogSource source, string name) => new CyribexLog(source, name);
+        CyribexLog(ManualLogSource source) => this.source = source;
+        public static CyribexLog For(ManualLogSource source, string name) => new CyribexLog(source);
         public void Info(string text) => source.LogInfo(text);
         public void Warning(string text) => source.LogWarning(text);
         public void Error(string text) => source.LogError(text);
