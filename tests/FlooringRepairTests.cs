@@ -1,10 +1,25 @@
+using BepInEx;
 using UnityEngine;
 using Xunit;
 
 namespace Timber.Tests
 {
+    [BepInPlugin("com.modauthor.valheim.carturflooring", "Cartur's Flooring", "1.0.0")]
+    public class OtherFlooringPlugin : BaseUnityPlugin { }
+
     public class FlooringRepairTests
     {
+        [Fact]
+        public void Flooring_steps_aside_while_the_other_flooring_mod_is_loaded()
+        {
+            using var game = new TestGame(true, typeof(OtherFlooringPlugin));
+            game.StartWorld();
+            game.Entry<bool>("Flooring", "Smelters On Floors").Value = true;
+            game.Frame(3);
+            Assert.False(global::Timber.Flooring.FiresRuntime.SmeltersActive);
+            Assert.Single(game.Messages, "Timber's flooring steps aside for Cartur's Flooring.");
+        }
+
         [Fact]
         public void Fires_and_smelters_may_stand_on_wooden_floors_only_with_their_options()
         {

@@ -105,6 +105,7 @@ namespace Timber.Tests
         public void Dispose()
         {
             Engine.Quit();
+            Chainloader.PluginInfos.Clear();
             ManualLogSource.Written -= Log.Add;
             global::Console.Printed -= Console.Add;
             MessageHud.Shown -= OnShown;
