@@ -62,12 +62,9 @@ namespace ZalraRia.Cyribex.Crucible
                 file.FirstOrDefault(p => p.Key.ToString() == id).Value ?? throw new ArgumentException("Unknown target " + id);
 
             Dictionary<ConfigEntryBase, object> Converted(IReadOnlyDictionary<string, object> values) =>
-                values.ToDictionary(v => Entry(v.Key), v =>
-                {
-                    var type = Entry(v.Key).SettingType;
-                    return type.IsInstanceOfType(v.Value) ? v.Value
-                        : TomlTypeConverter.ConvertToValue(Convert.ToString(v.Value, CultureInfo.InvariantCulture), type);
-                });
+                values.Select(v => (Entry: Entry(v.Key), v.Value)).ToDictionary(v => v.Entry, v =>
+                    v.Entry.SettingType.IsInstanceOfType(v.Value) ? v.Value
+                        : TomlTypeConverter.ConvertToValue(Convert.ToString(v.Value, CultureInfo.InvariantCulture), v.Entry.SettingType));
 
             public void Validate(IReadOnlyDictionary<string, object> values)
             {
