@@ -11,7 +11,7 @@ using Object = UnityEngine.Object;
 
 namespace Timber.Tests
 {
-    [BepInPlugin("milkyteam.openkeep", "OpenKeep", "1.0.0")]
+    [BepInPlugin("brindleteam.openkeep", "OpenKeep", "1.0.0")]
     public class OpenKeepPlugin : BaseUnityPlugin
     {
         void Awake() => Config.Bind("11. Build Camera", "Enabled", true);

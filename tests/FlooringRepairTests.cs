@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Timber.Tests
 {
-    [BepInPlugin("com.modauthor.valheim.carturflooring", "Cartur's Flooring", "1.0.0")]
+    [BepInPlugin("com.veyrin.valheim.carturflooring", "Cartur's Flooring", "1.0.0")]
     public class OtherFlooringPlugin : BaseUnityPlugin { }
 
     public class FlooringRepairTests

@@ -37,15 +37,15 @@ namespace Timber.Camera {
 		}
 
 		public static void ResolveSources() {
-			var cartur = new SourceMod("com.modauthor.valheim.carturbuildcamera", "Cartur's Build Camera");
-			var hammers = new SourceMod("OtherAuthor.BuildCameraCHE", "Build Camera Custom Hammers Edition");
-			var openkeep = new SourceMod("milkyteam.openkeep", "OpenKeep Build Camera");
+			var cartur = new SourceMod("com.veyrin.valheim.carturbuildcamera", "Cartur's Build Camera");
+			var hammers = new SourceMod("Toralf.BuildCameraCHE", "Build Camera Custom Hammers Edition");
+			var openkeep = new SourceMod("brindleteam.openkeep", "OpenKeep Build Camera");
 
 			// Declares the competitors only when nothing is declared yet for this id, so a
 			// repeated resolve does not declare them twice.
 			bool firstResolve = ZalraRia.Cyribex.Crucible.Plugin.Services.StepAside.Declared("com.cyribex.timber").Count == 0;
 			if (firstResolve) CyribexStepAside.Declare("com.cyribex.timber", "Timber",
-				new[] { cartur, hammers, openkeep, new SourceMod("com.modauthor.valheim.carturflooring", "Cartur's Flooring") });
+				new[] { cartur, hammers, openkeep, new SourceMod("com.veyrin.valheim.carturflooring", "Cartur's Flooring") });
 			bool cartFound = Chainloader.PluginInfos.ContainsKey(cartur.Guid);
 			bool hamFound = Chainloader.PluginInfos.ContainsKey(hammers.Guid);
 			carturPresent = cartFound || hamFound;

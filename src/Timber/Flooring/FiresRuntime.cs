@@ -12,7 +12,7 @@ namespace Timber.Flooring {
 	/// </summary>
 	public static class FiresRuntime {
 		public const string Section = "Flooring";
-		const string OtherFlooring = "com.modauthor.valheim.carturflooring";
+		const string OtherFlooring = "com.veyrin.valheim.carturflooring";
 
 		static ConfigEntry<bool> fires;
 		static ConfigEntry<bool> smelters;
