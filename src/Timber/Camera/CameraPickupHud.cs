@@ -62,13 +62,13 @@ namespace Timber.Camera {
 				RectTransform root = shownPanel.Root;
 				if (root == null) { Reset(); return; }
 				string currentLanguage = CyribexTranslations.GameLanguage();
-				int neeedKey = CameraNeeds.Key(player, CameraSettings.PickupNeedsResting, CameraSettings.PickupMinComfort);
+				int needsKey = CameraNeeds.Key(player, CameraSettings.PickupNeedsResting, CameraSettings.PickupMinComfort);
 				float canvasWidth = canvas is RectTransform canvasRect ? canvasRect.rect.width : Screen.width;
 				// Measures again only when the needs, language or canvas width change. Otherwise
 				// the last size is reused.
-				if (shownNeeds != neeedKey || shownLanguage != currentLanguage ||
+				if (shownNeeds != needsKey || shownLanguage != currentLanguage ||
 					!Mathf.Approximately(measuredCanvasWidth, canvasWidth)) {
-					shownNeeds = neeedKey; shownLanguage = currentLanguage; measuredCanvasWidth = canvasWidth;
+					shownNeeds = needsKey; shownLanguage = currentLanguage; measuredCanvasWidth = canvasWidth;
 					shownLabel.text = TimberText.Text("camera_pickup_needs") + ": " +
 						CameraNeeds.Describe(player, CameraSettings.PickupNeedsResting, CameraSettings.PickupMinComfort);
 					shownLabel.textWrappingMode = TextWrappingModes.NoWrap;
