@@ -57,9 +57,8 @@ namespace Timber.Camera {
 					panel.SetInteractive(label, false);
 				}
 
-				TMP_Text shownLabel = label; KitHudPanel shownPanel = panel;
-				if (shownLabel == null || shownPanel == null) { Reset(); return; }
-				RectTransform root = shownPanel.Root;
+				if (label == null || panel == null) { Reset(); return; }
+				RectTransform root = panel.Root;
 				if (root == null) { Reset(); return; }
 				string currentLanguage = CyribexTranslations.GameLanguage();
 				int needsKey = CameraNeeds.Key(player, CameraSettings.PickupNeedsResting, CameraSettings.PickupMinComfort);
@@ -69,24 +68,24 @@ namespace Timber.Camera {
 				if (shownNeeds != needsKey || shownLanguage != currentLanguage ||
 					!Mathf.Approximately(measuredCanvasWidth, canvasWidth)) {
 					shownNeeds = needsKey; shownLanguage = currentLanguage; measuredCanvasWidth = canvasWidth;
-					shownLabel.text = TimberText.Text("camera_pickup_needs") + ": " +
+					label.text = TimberText.Text("camera_pickup_needs") + ": " +
 						CameraNeeds.Describe(player, CameraSettings.PickupNeedsResting, CameraSettings.PickupMinComfort);
-					shownLabel.textWrappingMode = TextWrappingModes.NoWrap;
-					Vector2 oneLine = shownLabel.GetPreferredValues(shownLabel.text);
+					label.textWrappingMode = TextWrappingModes.NoWrap;
+					Vector2 oneLine = label.GetPreferredValues(label.text);
 					const float margin = 32f; const float minWidth = 160f;
 					// Example: one-line width 400 on a 1920 canvas gives min(max(160, 432), 1888)
 					// = 432. On a 300 canvas it is capped at 268, and the text wraps within 236.
 					float wideWidth = Mathf.Min(Mathf.Max(minWidth, oneLine.x + margin), Mathf.Max(minWidth, canvasWidth - margin));
-					shownLabel.textWrappingMode = TextWrappingModes.Normal;
-					Vector2 wrapped = shownLabel.GetPreferredValues(shownLabel.text, wideWidth - margin, 0f);
+					label.textWrappingMode = TextWrappingModes.Normal;
+					Vector2 wrapped = label.GetPreferredValues(label.text, wideWidth - margin, 0f);
 					// The height fits the wrapped text plus the 12-unit top and bottom insets, and
 					// is never below 48.
 					root.sizeDelta = new Vector2(wideWidth, Mathf.Max(48f, wrapped.y + 24f));
 				}
 				Vector2 position = CameraPrefs.PickupPanelPosition.Value;
 				// Centred horizontally on the canvas, then shifted by the saved position.
-				shownPanel.SetPosition(new Vector2(canvasWidth * 0.5f - root.sizeDelta.x * 0.5f + position.x, -position.y));
-				shownPanel.Update(true);
+				panel.SetPosition(new Vector2(canvasWidth * 0.5f - root.sizeDelta.x * 0.5f + position.x, -position.y));
+				panel.Update(true);
 			}
 		}
 

@@ -76,9 +76,8 @@ public static class BindingReport
         var result = new List<string> { TimberText.Text("bindings_scope") };
         foreach (var binding in found.Where(b => b.Own))
         {
-            HotkeyChord chord;
             result.Add(binding.Label + " = " +
-                       (HotkeyChord.TryParse(binding.Text, out chord) ? KeyLabels.Short(chord) : binding.Text));
+                       (HotkeyChord.TryParse(binding.Text, out var chord) ? KeyLabels.Short(chord) : binding.Text));
         }
 
         result.AddRange(duplicates.Count == 0 ? new[] { TimberText.Text("bindings_none") } : duplicates);

@@ -67,7 +67,7 @@ namespace ZalraRia.Timber.Runtime
             Refresh();
         }
 
-        private LockList Parse(string text) => LockList.Parse(text, id => known.TryGetValue(id, out LockTarget t) ? t : (LockTarget?)null);
+        private LockList Parse(string text) => LockList.Parse(text, id => known.TryGetValue(id, out LockTarget t) ? t : null);
 
         private bool ServerBinds() => CyribexPlugin.IsReady
             && CyribexPlugin.Session.Role == SessionRole.Client

@@ -183,14 +183,13 @@ namespace ZalraRia.Timber.Runtime
             if (document.Generation != Cyribex.Crucible.Plugin.Session.Generation || document.SourceSha256 != sourceHash || document.TargetSha256 != TargetHash())
                 throw new InvalidOperationException("Source, target or session changed; preview again.");
             if (document.Errors.Count != 0) throw new ArgumentException("Preview contains invalid reference values");
-            ConfigEntryMetadata metadata = default;
             foreach (var value in document.Plan.Values)
             {
                 var entry = Entry(value.TargetId);
                 if (Plugin.PlayerLocks?.IsLocked(entry) == true) throw new InvalidOperationException("Server-locked Local setting cannot be imported: " + value.TargetId);
                 // A target is accepted only when it belongs to Timber's product id, its decision
                 // allows the edit, and the edit needs no server amendment.
-                if (!CyribexConfig.TryGetMetadata(entry, out metadata) || metadata.ProductId != "com.cyribex.timber" || !metadata.Decision.Allowed || metadata.Decision.RequiresServerAmendment)
+                if (!CyribexConfig.TryGetMetadata(entry, out var metadata) || metadata.ProductId != "com.cyribex.timber" || !metadata.Decision.Allowed || metadata.Decision.RequiresServerAmendment)
                     throw new InvalidOperationException("Apply on the authority machine while this target is editable: " + value.TargetId);
             }
         }
