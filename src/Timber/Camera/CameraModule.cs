@@ -98,8 +98,7 @@ namespace Timber.Camera {
 				// Uses the kit notice when the product and the UI plugin are active. Otherwise it
 				// falls back to the game's centre message.
 				if (source != null && source.IsActive && CrucibleUiPlugin.Active) {
-					KitNotices.Show(source, new ZalraRia.Cyribex.Crucible.UI.KitNotice(text,
-						ZalraRia.Cyribex.Crucible.UI.KitNoticeKind.Information, "", 0, null, true,
+					KitNotices.Show(source, new KitNotice(text, KitNoticeKind.Information, "", 0, null, true,
 						false, true));
 					return;
 				}

@@ -7,7 +7,7 @@ namespace Timber.Camera {
 		[HarmonyPostfix]
 		public static void Postfix(Player __instance) {
 			// Runs for every Player instance, only after the plugin is ready and UI is allowed.
-			if (ZalraRia.Timber.Runtime.Plugin.Ready && ZalraRia.Timber.Runtime.Plugin.AllowsUi) CameraToggle.Tick(__instance);
+			if (Plugin.Ready && Plugin.AllowsUi) CameraToggle.Tick(__instance);
 		}
 	}
 }

@@ -11,7 +11,6 @@ using Jotunn.Entities;
 using Jotunn.Managers;
 using Jotunn.Utils;
 using UnityEngine;
-using BepInExBasePlugin = BepInEx.BaseUnityPlugin;
 using CyribexPlugin = ZalraRia.Cyribex.Crucible.Plugin;
 
 namespace ZalraRia.Timber.Runtime
@@ -25,7 +24,7 @@ namespace ZalraRia.Timber.Runtime
     [BepInDependency("com.cyribex.crucible.ui", "0.3.22")]
     [BepInDependency("com.jotunn.jotunn", "2.30.2")]
     [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Minor)]
-    public sealed class Plugin : BepInExBasePlugin
+    public sealed class Plugin : BaseUnityPlugin
     {
         public const string Guid = "com.cyribex.timber";
         public const string Name = "Timber";
