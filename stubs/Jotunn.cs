@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Bootstrap;
-using BepInEx.Configuration;
 using Jotunn.Configs;
 using Jotunn.Entities;
 

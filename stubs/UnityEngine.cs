@@ -293,9 +293,3 @@ namespace UnityEngine
         }
     }
 }
-
-namespace UnityEngine.UI
-{
-    /// <summary>Holds the namespace, which the plug-in imports; nothing of it is drawn here.</summary>
-    public abstract class Graphic : Behaviour { }
-}

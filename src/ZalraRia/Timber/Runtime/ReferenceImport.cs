@@ -11,7 +11,6 @@ using BepInEx.Configuration;
 using ZalraRia.Cyribex.Crucible;
 using Jotunn.Configs;
 using Jotunn.Entities;
-using UnityEngine.UI;
 
 namespace ZalraRia.Timber.Runtime
 {
