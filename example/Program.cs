@@ -2,7 +2,6 @@
 // single-player world with a local player by a workbench, runs frames, hands each typed line to
 // the game console and prints what the console, centre messages and the log show. At the end of
 // input it closes the game, so the plug-ins are destroyed and Timber shuts down.
-using System;
 using System.IO;
 using BepInEx;
 using BepInEx.Bootstrap;

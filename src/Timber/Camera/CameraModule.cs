@@ -4,7 +4,6 @@ using BepInEx.Configuration;
 using UnityEngine;
 using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Cyribex.Crucible.UI;
-using ZalraRia.Timber.Runtime;
 
 namespace Timber.Camera {
 	public static class CameraModule {

@@ -5,7 +5,6 @@ using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using ZalraRia.Cyribex.Contracts;
 using ZalraRia.Cyribex.Crucible;
-using ZalraRia.Timber.Config;
 using HarmonyLib;
 using Jotunn.Entities;
 using Jotunn.Managers;

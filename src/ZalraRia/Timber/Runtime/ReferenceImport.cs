@@ -175,7 +175,7 @@ namespace ZalraRia.Timber.Runtime
         {
             Check();
             if (!ReferenceEquals(document.Owner, this)) throw new ArgumentException("Preview belongs to another Timber importer");
-            var raw = Read(PathFor(document.Id), out var sourceHash);
+            Read(PathFor(document.Id), out var sourceHash);
             // A preview is applied only while the session generation, the source file hash and the
             // target hash all still match what Preview recorded. Any change since then forces a
             // new preview rather than a merge.
